@@ -99,7 +99,7 @@ namespace SBGArsenal.Items
 
             inventory.SetCurrentItemUse(ItemUseType.UseThrowStart);
             yield return new WaitForSeconds(0.3f);
-            inventory.SetCurrentItemUse(ItemUseType.UseNone);
+            inventory.SetCurrentItemUse(ItemUseType.None);
         }
 
         /// <summary>
