@@ -14,6 +14,7 @@ Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
 var assembly = Assembly.Load("SBGArsenal");
 var pluginType = assembly.GetTypes().Single(type => type.GetCustomAttribute<BepInPlugin>() != null);
 var host = new GameObject("BepInEx_Manager");
+UnityEngine.Object.DontDestroyOnLoad(host);
 var plugin = host.AddComponent(pluginType);
 EngineLoop.Step();
 

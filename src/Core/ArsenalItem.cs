@@ -169,10 +169,10 @@ namespace SBGArsenal.Core
                     PrefabBuilder.Paint(model, Tint, 0.3f);
                 }
                 model.name = $"Arsenal_{DisplayName}_Equipment";
-                // Colliders are stripped from the held model. Destroy takes effect at the end of
-                // the frame, and the template is inactive until then.
+                // Colliders are stripped from the held model at once, so that a clone made in
+                // this same frame has none either.
                 foreach (var collider in model.GetComponentsInChildren<Collider>())
-                    Object.Destroy(collider);
+                    Object.DestroyImmediate(collider);
 
                 // A borrowed prefab may already carry an Equipment, which is reused rather than
                 // doubled.

@@ -32,6 +32,7 @@ public static class Host
         Paths.ConfigPath = ConfigFolder;
         BepInEx.Logging.Logger.Listeners.Add(new Listener());
         Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        UnityEngine.Object.DontDestroyOnLoad(Plugin.gameObject);
     }
 
     sealed class Listener : ILogListener

@@ -22,8 +22,8 @@ public class LoadTests
         Assert.Contains("SBGArsenal 1.0.2 loaded.", Host.Log);
         Assert.Equal(6, Registry.ActiveArray.Length);
         Assert.Equal(165, Registry.MaxItemId);
-        var patched = Harmony.GetAllPatchedMethods().ToList();
-        Assert.Contains(patched, method => method.Name == nameof(PlayerInventory.TryUseItem));
+        var tryUseItem = AccessTools.Method(typeof(PlayerInventory), nameof(PlayerInventory.TryUseItem));
+        Assert.Contains("SBGArsenal", Harmony.GetPatchInfo(tryUseItem).Owners);
 
         Object.Destroy(Host.Plugin);
         EngineLoop.Step();
