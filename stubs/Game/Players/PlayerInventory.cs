@@ -122,7 +122,10 @@ public class PlayerInventory : NetworkBehaviour
         isBusy = CurrentItemUse != ItemUseType.None;
         // A press meant for an item is eaten, unless it is only the flinch from an airhorn.
         shouldEatInput = itemType != ItemType.None && !isAirhornReaction;
-        return itemType != ItemType.None && slot.remainingUses > 0 && !IsKnockedOut && !isBusy;
+        // An item that never allows a use without aiming waits for the aim.
+        var needsAim = ItemCollection.TryGetItemData(itemType, out var itemData) &&
+                       itemData.NonAimUse == ItemNonAimingUse.NeverAllow && !IsAimingItem;
+        return itemType != ItemType.None && slot.remainingUses > 0 && !IsKnockedOut && !isBusy && !needsAim;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
