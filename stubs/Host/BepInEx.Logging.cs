@@ -7,11 +7,8 @@ namespace BepInEx.Logging;
 [Flags]
 public enum LogLevel
 {
-    Error = 2,
     Warning = 4,
-    Message = 8,
     Info = 16,
-    Debug = 32,
 }
 
 public interface ILogListener
@@ -56,17 +53,12 @@ public class ManualLogSource
         }
     }
 
-    public void LogError(object data) => Log(LogLevel.Error, data);
     public void LogWarning(object data) => Log(LogLevel.Warning, data);
-    public void LogMessage(object data) => Log(LogLevel.Message, data);
     public void LogInfo(object data) => Log(LogLevel.Info, data);
-    public void LogDebug(object data) => Log(LogLevel.Debug, data);
 }
 
 public static class Logger
 {
     /// <summary>Every listener here receives each message of every source.</summary>
     public static List<ILogListener> Listeners { get; } = new();
-
-    public static ManualLogSource CreateLogSource(string sourceName) => new(sourceName);
 }

@@ -27,8 +27,6 @@ public class NetworkIdentity : MonoBehaviour
     public uint netId { get; internal set; }
 
     public bool isLocalPlayer => ReferenceEquals(NetworkClient.localPlayer, this);
-    public bool isServer => NetworkServer.active;
-    public bool isClient => NetworkClient.active;
 }
 
 public class NetworkBehaviour : MonoBehaviour
@@ -59,7 +57,6 @@ public class NetworkBehaviour : MonoBehaviour
     public uint netId => netIdentity != null ? netIdentity.netId : 0;
     public bool isLocalPlayer => netIdentity != null && netIdentity.isLocalPlayer;
     public bool isServer => NetworkServer.active;
-    public bool isClient => NetworkClient.active;
 }
 
 public static class NetworkServer

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4 }
 
 public class AnimatorControllerParameter
 {

@@ -6,7 +6,7 @@ namespace UnityEngine;
 
 public enum EventType { Repaint = 7 }
 
-public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+public enum TextAnchor { UpperLeft, UpperCenter }
 
 public class Event
 {

@@ -10,17 +10,15 @@ namespace UnityEngine;
 [Flags]
 public enum HideFlags
 {
-    None = 0,
-    HideInHierarchy = 1,
     DontSave = 52,
     HideAndDontSave = 61,
 }
 
-public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3 }
+public enum PrimitiveType { Sphere = 0, Cylinder = 2, Cube = 3 }
 
 public enum FindObjectsInactive { Exclude, Include }
 
-public enum FindObjectsSortMode { None, InstanceID }
+public enum FindObjectsSortMode { None }
 
 public class Object
 {
@@ -272,12 +270,6 @@ public sealed class GameObject : Object
         return default;
     }
 
-    public bool TryGetComponent<T>(out T component)
-    {
-        component = GetComponent<T>();
-        return component is not null;
-    }
-
     public T GetComponentInChildren<T>(bool includeInactive = false)
     {
         var all = GetComponentsInChildren<T>(includeInactive);
@@ -289,15 +281,6 @@ public sealed class GameObject : Object
         var found = new List<T>();
         Collect(found, includeInactive);
         return found.ToArray();
-    }
-
-    public T GetComponentInParent<T>()
-    {
-        for (var t = transform; t is not null; t = t._parent)
-        {
-            if (t.gameObject.activeInHierarchy && t.gameObject.GetComponent<T>() is T found) return found;
-        }
-        return default;
     }
 
     void Collect<T>(List<T> found, bool includeInactive)
@@ -341,15 +324,11 @@ public class Component : Object
 
     public T GetComponent<T>() => gameObject.GetComponent<T>();
 
-    public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-
     public T GetComponentInChildren<T>(bool includeInactive = false) =>
         gameObject.GetComponentInChildren<T>(includeInactive);
 
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
         gameObject.GetComponentsInChildren<T>(includeInactive);
-
-    public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
     // Called on an Instantiate copy after its fields were copied.
     internal virtual void OnCopied()

@@ -3,16 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-
-public struct LayerMask
-{
-    public int value { get; set; }
-
-    public static implicit operator int(LayerMask mask) => mask.value;
-
-    public static implicit operator LayerMask(int value) => new() { value = value };
-}
+public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
 public struct RaycastHit
 {
@@ -23,8 +14,6 @@ public struct RaycastHit
     public float distance { get; set; }
 
     public Collider collider { get; internal set; }
-
-    public Transform transform => collider != null ? collider.transform : null;
 }
 
 public class Collider : Component

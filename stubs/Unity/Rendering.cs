@@ -8,13 +8,11 @@ public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
 
 public enum TextureWrapMode { Repeat, Clamp }
 
-public enum FilterMode { Point, Bilinear, Trilinear }
+public enum FilterMode { Bilinear }
 
 public class Renderer : Component
 {
     internal Material[] mats = Array.Empty<Material>();
-
-    public bool enabled { get; set; } = true;
 
     // The mesh's own box; a unit cube unless set.
     public Bounds localBounds { get; set; } = new(Vector3.zero, Vector3.one);
@@ -110,15 +108,9 @@ public class Material : Object
         set => SetColor(ColorId, value);
     }
 
-    public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-
     public void SetColor(int nameID, Color value) => colors[nameID] = value;
 
-    public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-
     public Color GetColor(int nameID) => colors.TryGetValue(nameID, out var c) ? c : default;
-
-    public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
     public bool HasProperty(int nameID) => nameID == ColorId || nameID == EmissionColorId || nameID == BaseColorId;
 
@@ -187,8 +179,6 @@ public class Texture2D : Texture
         if (colors.Length != pixels.Length) throw new ArgumentException("Array size must match the texture size.");
         colors.CopyTo(pixels, 0);
     }
-
-    public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
 
     public Color GetPixel(int x, int y) => pixels[Index(x, y)];
 

@@ -8,7 +8,7 @@ public struct Scene
     public string name { get; internal set; }
 }
 
-public enum LoadSceneMode { Single, Additive }
+public enum LoadSceneMode { Single }
 
 public static class SceneManager
 {

@@ -63,8 +63,6 @@ public class Transform : Component
 
     public Vector3 forward => rotation * Vector3.forward;
 
-    public Vector3 right => rotation * Vector3.right;
-
     public Vector3 up => rotation * Vector3.up;
 
     public int childCount => children.Count;
@@ -88,8 +86,6 @@ public class Transform : Component
         var v = lr * Vector3.Scale(ls, vector);
         return _parent is null ? v : _parent.TransformVector(v);
     }
-
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
     public void SetParent(Transform parent, bool worldPositionStays = true)
     {

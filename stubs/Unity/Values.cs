@@ -22,22 +22,8 @@ public struct Color
     public static Color clear => new(0f, 0f, 0f, 0f);
     public static Color white => new(1f, 1f, 1f);
     public static Color black => new(0f, 0f, 0f);
-    public static Color red => new(1f, 0f, 0f);
 
-    public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
     public static Color operator *(Color x, float f) => new(x.r * f, x.g * f, x.b * f, x.a * f);
-    public static Color operator *(float f, Color x) => x * f;
-    public static Color operator /(Color x, float f) => new(x.r / f, x.g / f, x.b / f, x.a / f);
-    public static bool operator ==(Color x, Color y) => x.Equals(y);
-    public static bool operator !=(Color x, Color y) => !x.Equals(y);
-
-    public static Color Lerp(Color x, Color y, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return x + (y - x) * t;
-    }
 
     public override bool Equals(object other) => other is Color c && r == c.r && g == c.g && b == c.b && a == c.a;
 
@@ -107,8 +93,6 @@ public struct Bounds
     public Vector3 ClosestPoint(Vector3 point) => Vector3.Max(min, Vector3.Min(max, point));
 
     public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
-
-    public bool Contains(Vector3 point) => ClosestPoint(point) == point;
 
     // Slab test: the distance at which a ray from outside enters the box, and the face normal there.
     internal bool Hit(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)

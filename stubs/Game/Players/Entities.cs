@@ -58,7 +58,6 @@ public enum BallOutOfBoundsReturnState
 {
     Normal,
     WaitingToReturn,
-    Returning,
 }
 
 public class GolfBall : NetworkBehaviour

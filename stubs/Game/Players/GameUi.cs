@@ -52,8 +52,6 @@ public static class LockOnTargetUiManager
 public enum BUpdateLoopType
 {
     Update,
-    LateUpdate,
-    FixedUpdate,
 }
 
 public static class BUpdate

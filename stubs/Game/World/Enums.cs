@@ -69,7 +69,6 @@ public enum KnockoutType
 
 public enum VfxType
 {
-    None,
     Hit,
     Explosion,
     Explosion1,
