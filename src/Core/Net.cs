@@ -96,9 +96,13 @@ namespace SBGArsenal.Core
                     (_, m) => MulliganItem.ServerSwap(m.requesterNetId, m.targetNetId), false);
             }
 
-            [HarmonyPatch(typeof(NetworkClient), nameof(NetworkClient.Connect))]
+            [HarmonyPatch(typeof(NetworkClient), nameof(NetworkClient.Connect), typeof(string))]
             [HarmonyPostfix]
             static void OnClientConnected() => OnHostClientStarted();
+
+            [HarmonyPatch(typeof(NetworkClient), nameof(NetworkClient.Connect), typeof(System.Uri))]
+            [HarmonyPostfix]
+            static void OnClientConnectedByUri() => OnHostClientStarted();
 
             [HarmonyPatch(typeof(NetworkClient), nameof(NetworkClient.ConnectHost))]
             [HarmonyPostfix]

@@ -168,8 +168,8 @@ public class GravityClubItem : ArsenalItem
 
     public override Color IconPixel(float x, float y)
     {
-        if (IconFactory.InRect(x, y, 0.16f, 0.62f, 0.84f, 0.88f)) return new Color(0.50f, 0.50f, 0.56f);
         if (IconFactory.InRect(x, y, 0.16f, 0.62f, 0.84f, 0.66f)) return new Color(0.30f, 0.30f, 0.34f);
+        if (IconFactory.InRect(x, y, 0.16f, 0.62f, 0.84f, 0.88f)) return new Color(0.50f, 0.50f, 0.56f);
         if (IconFactory.InRect(x, y, 0.46f, 0.10f, 0.54f, 0.64f)) return new Color(0.34f, 0.34f, 0.38f);
         return Color.clear;
     }

@@ -148,12 +148,12 @@ namespace SBGArsenal.Items
         /// </summary>
         public override Color IconPixel(float x, float y)
         {
-            if (IconFactory.InRect(x, y, 0.26f, 0.16f, 0.74f, 0.82f))
-                return Tint;
-
             if (IconFactory.InRect(x, y, 0.30f, 0.36f, 0.46f, 0.62f) ||
                 IconFactory.InRect(x, y, 0.54f, 0.36f, 0.70f, 0.62f))
                 return new Color(0.95f, 0.8f, 0.2f);
+
+            if (IconFactory.InRect(x, y, 0.26f, 0.16f, 0.74f, 0.82f))
+                return Tint;
 
             return Color.clear;
         }
@@ -324,7 +324,7 @@ namespace SBGArsenal.Items
         {
             if (wearer == null) return;
             var old = wearer.GetComponent<VestGlow>();
-            if (old != null) Destroy(old);
+            if (old != null) DestroyImmediate(old);
 
             // Awake runs inside AddComponent, before _fuse and _rig are set below, so it must not
             // read them. Update first runs after both are set.
