@@ -89,7 +89,7 @@ namespace SBGArsenal.Items
             }
 
             var myBall = self.AsGolfer != null ? self.AsGolfer.OwnBall : null;
-            if (!IsInPlay(myBall))
+            if (!ServerIsInPlay(myBall))
             {
                 return "Your ball is not in play";
             }
@@ -161,7 +161,7 @@ namespace SBGArsenal.Items
                 }
 
                 var ball = player.AsGolfer != null ? player.AsGolfer.OwnBall : null;
-                if (!IsInPlay(ball))
+                if (!ServerIsInPlay(ball))
                 {
                     continue;
                 }
@@ -239,8 +239,7 @@ namespace SBGArsenal.Items
 
             var requesterBall = requester.AsGolfer != null ? requester.AsGolfer.OwnBall : null;
             var targetBall = target.AsGolfer != null ? target.AsGolfer.OwnBall : null;
-            // The host also refuses a ball already in the hole, which the requester's check does
-            // not look at.
+            // The host checks again that neither ball is already in the hole.
             if (!ServerIsInPlay(requesterBall) || !ServerIsInPlay(targetBall))
             {
                 return;

@@ -83,7 +83,7 @@ namespace SBGArsenal.Items
             if (Time.timeAsDouble < _localReadyTime) return "Ball swap is recharging";
 
             var ball = self.AsGolfer != null ? self.AsGolfer.OwnBall : null;
-            if (!IsInPlay(ball))      return "Your ball is not in play";
+            if (!ServerIsInPlay(ball)) return "Your ball is not in play";
             if (!MatchSetupRules.GetValueAsBool(MatchSetupRules.Rule.HittingOthersBallsEnabled))
                 return "Hitting other players' balls is off";
 
@@ -115,7 +115,7 @@ namespace SBGArsenal.Items
                 PlayerInfo player = target.AsEntity.PlayerInfo;
                 if (player == null || player == self)                        continue;
                 if (teams && self.IsTeammateOf(player, requireBothOnTeams: true)) continue;
-                if (!IsInPlay(player.AsGolfer != null ? player.AsGolfer.OwnBall : null)) continue;
+                if (!ServerIsInPlay(player.AsGolfer != null ? player.AsGolfer.OwnBall : null)) continue;
 
                 Vector3 toTarget = target.GetLockOnPosition() - from;
                 if (toTarget.sqrMagnitude > maxRange) continue;

@@ -409,6 +409,8 @@ namespace SBGArsenal.Items
 
             for (int i = 0; i < _renderers.Length; i++)
             {
+                // The copies made in Awake are this glow's own, so they go with it.
+                if (_instances[i] != null) foreach (var mat in _instances[i]) Destroy(mat);
                 if (_renderers[i] == null || _originals[i] == null) continue;
                 // Restores the shared materials recorded in Awake.
                 _renderers[i].sharedMaterials = _originals[i];

@@ -169,5 +169,11 @@ namespace SBGArsenal.Items
             if (_spark != null)
                 _spark.localScale = _sparkScale * (0.8f + intensity * 0.6f);
         }
+
+        // The spark's copy from Build is this rig's own, so it goes with the rig.
+        void OnDestroy()
+        {
+            foreach (var material in _sparks) Destroy(material);
+        }
     }
 }

@@ -102,6 +102,8 @@ public class NetTests
     [InlineData("looking 50 degrees away", "No golfer to swap with")]
     [InlineData("rival out of range", "No golfer to swap with")]
     [InlineData("own ball out of play", "Your ball is not in play")]
+    [InlineData("own ball in the hole", "Your ball is not in play")]
+    [InlineData("rival's ball in the hole", "No golfer to swap with")]
     [InlineData("rival's ball by a hole", "Too close to the hole")]
     [InlineData("rule off", "Hitting other players' balls is off")]
     public void Mulligan_use_is_refused_with_its_popup_and_nothing_moves(string why, string popup)
@@ -125,6 +127,12 @@ public class NetTests
                     break;
                 case "own ball out of play":
                     mine.OutOfBoundsReturnState = BallOutOfBoundsReturnState.WaitingToReturn;
+                    break;
+                case "own ball in the hole":
+                    mine.isInHole = true;
+                    break;
+                case "rival's ball in the hole":
+                    theirs.isInHole = true;
                     break;
                 case "rival's ball by a hole":
                     GameWorld.SpawnHole(theirs.Rigidbody.position + new Vector3(1.7f, 0f, 0f));
