@@ -48,7 +48,7 @@ namespace SBGArsenal.Items
         public override KnockoutType KnockoutType => KnockoutType.Spike;
         public override EliminationReason EliminationReason => EliminationReason.Scorch;
 
-        public override float BallSwingPower => BladeHeight;
+        public override float BallSwingPower => 0.9f;
 
         /// <summary>
         /// With the default LaunchSpeed of 26, MinSpeed is 26 and MaxSpeed is 15.6.
@@ -128,9 +128,9 @@ namespace SBGArsenal.Items
             var holder = GameObject.CreatePrimitive(PrimitiveType.Cube);
             holder.transform.localScale = new Vector3(0.05f, 0.14f, 0.05f);
             PrefabBuilder.AddPart(holder, PrimitiveType.Cube,
-                new Vector3(0.0f, 2.4f, 0.0f), new Vector3(BladeHeight, 3.2f, 0.35f));
+                new Vector3(0.0f, 2.4f, 0.0f), new Vector3(0.9f, 3.2f, 0.35f));
             PrefabBuilder.AddPart(holder, PrimitiveType.Cube,
-                new Vector3(0.0f, 1.0f, 0.0f), new Vector3(2.4f, 0.25f, BladeHeight));
+                new Vector3(0.0f, 1.0f, 0.0f), new Vector3(2.4f, 0.25f, 0.9f));
             return holder;
         }
 
