@@ -19,10 +19,6 @@ namespace SBGArsenal.Items
 
         // Keeps the fuse readable without letting it grow out of proportion.
         const float MinFuseHeight = 0.04f;
-        /// <summary>
-        /// Both limits are also reused in Build as local offsets and lengths, in the root's scaled
-        /// units.
-        /// </summary>
         const float MaxFuseHeight = 0.2f;
 
         static bool _loggedSize;
@@ -118,14 +114,14 @@ namespace SBGArsenal.Items
 
             // Positions and sizes here are in the root's units, one per fuseLength. For a 0.088 m
             // fuse the spark at 0.79 sits about 0.07 m above the crown.
-            Add(PrimitiveType.Cylinder, new Vector3(0f, FallbackHeadSpan, 0f),
-                new Vector3(0.12f, FallbackHeadSpan, 0.12f), brass);
+            Add(PrimitiveType.Cylinder, new Vector3(0f, 0.22f, 0f),
+                new Vector3(0.12f, 0.22f, 0.12f), brass);
 
             // Bent off vertical.
-            Add(PrimitiveType.Cylinder, new Vector3(0.1f, 0.62f, 0f), new Vector3(0.11f, MaxFuseHeight, 0.11f),
+            Add(PrimitiveType.Cylinder, new Vector3(0.1f, 0.62f, 0f), new Vector3(0.11f, 0.2f, 0.11f),
                 brass, Quaternion.Euler(0f, 0f, -30f));
 
-            var sparkObject = Add(PrimitiveType.Sphere, new Vector3(MaxFuseHeight, 0.79f, 0f),
+            var sparkObject = Add(PrimitiveType.Sphere, new Vector3(0.2f, 0.79f, 0f),
                 Vector3.one * 0.3f, sparkColour);
             _spark = sparkObject.transform;
             _sparkScale = _spark.localScale;
