@@ -135,7 +135,7 @@ public class EagleEyeItem : ArsenalItem
         // RaycastNonAlloc does not sort its hits, so the loop below picks the nearest itself. The
         // shared buffer is overwritten by the raycast in Use, so these results must be read first.
         var hitCount = Physics.RaycastNonAlloc(viewRay.origin, viewRay.direction, PlayerGolfer.raycastHitBuffer,
-            _range.Value, (int) GameManager.LayerSettings.GunHittablesMask, QueryTriggerInteraction.Ignore);
+            _range.Value, GameManager.LayerSettings.GunHittablesMask, QueryTriggerInteraction.Ignore);
         var nearest = float.MaxValue;
         // With no usable hit, the aim point is the full range along the view ray, 400 m ahead of
         // the camera by default.
@@ -253,12 +253,11 @@ public class EagleEyeItem : ArsenalItem
 
         // The game's own firearm raycast and result parsing.
         var hitCount = Physics.RaycastNonAlloc(origin, direction, PlayerGolfer.raycastHitBuffer,
-            _range.Value, (int) GameManager.LayerSettings.GunHittablesMask, QueryTriggerInteraction.Ignore);
-        // This is the buffer the raycast above just filled, not the one ResolveAimPoint used.
-        var usedRaycastEveryFrame = PlayerGolfer.raycastHitBuffer;
+            _range.Value, GameManager.LayerSettings.GunHittablesMask, QueryTriggerInteraction.Ignore);
         var raycastResult = default(RaycastHit);
         var raycastResultImpacted = default(Hittable);
-        var didHit = inventory.TryParseFirearmRaycastResults(usedRaycastEveryFrame, hitCount, null,
+        // The shared buffer now holds the hits of the raycast above, not those ResolveAimPoint read.
+        var didHit = inventory.TryParseFirearmRaycastResults(PlayerGolfer.raycastHitBuffer, hitCount, null,
             ref raycastResult, ref raycastResultImpacted);
 
         info.PlayerAudio.PlayElephantGunShotForAllClients();
