@@ -33,11 +33,11 @@ namespace SBGArsenal.Items
 
             Color was = GUI.color;
             GUI.color = Color.black;
-            var sky    = new Rect(0f, 0f, tube.xMin, screenHeight);
+            var left   = new Rect(0f, 0f, tube.xMin, screenHeight);
             var right  = new Rect(tube.xMax, 0f, screenWidth - tube.xMax, screenHeight);
             var top    = new Rect(tube.xMin, 0f, lens, tube.yMin);
             var bottom = new Rect(tube.xMin, tube.yMax, lens, screenHeight - tube.yMax);
-            Fill(sky); Fill(right); Fill(top); Fill(bottom);
+            Fill(left); Fill(right); Fill(top); Fill(bottom);
 
             GUI.DrawTexture(tube, Vignette());
 

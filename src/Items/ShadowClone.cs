@@ -112,29 +112,29 @@ namespace SBGArsenal.Items
             // Offset in the player's own frame, then stepped down onto the
             // ground under the offset point, so sloped platforms at either
             // side do not leave the copy floating or buried.
-            Vector3 oldPosition = _owner.transform.position;
+            Vector3 ownerPosition = _owner.transform.position;
             // Yaw only, so the owner's pitch or roll never lifts the offset off the horizontal; a
             // positive offset is to the owner's right.
             Quaternion heading = Quaternion.AngleAxis(_owner.transform.eulerAngles.y, Vector3.up);
-            Vector3 newPosition = oldPosition + heading * new Vector3(_sideOffset, 0.0f, 0.0f);
+            Vector3 clonePosition = ownerPosition + heading * new Vector3(_sideOffset, 0.0f, 0.0f);
 
-            float probeTop = oldPosition.y + ProbeUp;
+            float probeTop = ownerPosition.y + ProbeUp;
             // Both probes start at the same height. Example: owner 0.2 above ground at 5, ground
             // at the side at 6, so the copy stands at 6.2.
-            if (TryGroundHeight(oldPosition.x, probeTop, oldPosition.z, out float oldGround) &&
-                TryGroundHeight(newPosition.x, probeTop, newPosition.z, out float newGround))
+            if (TryGroundHeight(ownerPosition.x, probeTop, ownerPosition.z, out float ownerGround) &&
+                TryGroundHeight(clonePosition.x, probeTop, clonePosition.z, out float cloneGround))
             {
                 // Keep the owner's height above the ground it stands on.
-                newPosition.y = newGround + (oldPosition.y - oldGround);
+                clonePosition.y = cloneGround + (ownerPosition.y - ownerGround);
             }
             else
             {
                 // Used when either probe misses, for instance over a gap or when there are no
                 // layer settings.
-                newPosition.y = oldPosition.y;
+                clonePosition.y = ownerPosition.y;
             }
 
-            transform.SetPositionAndRotation(newPosition, _owner.transform.rotation);
+            transform.SetPositionAndRotation(clonePosition, _owner.transform.rotation);
         }
 
         static bool TryGroundHeight(float x, float top, float z, out float height)
