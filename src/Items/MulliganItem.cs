@@ -105,7 +105,7 @@ namespace SBGArsenal.Items
             bool teams = MatchSetupRules.GetValueAsBool(MatchSetupRules.Rule.TeamModeEnabled);
             Vector3 from = camera.transform.position;
             Vector3 aim = camera.transform.forward;
-            float maxRange = _maxRange.Value * _maxRange.Value;
+            float maxRangeSquared = _maxRange.Value * _maxRange.Value;
 
             PlayerInfo best = null;
             float bestCone = float.MaxValue;
@@ -118,7 +118,7 @@ namespace SBGArsenal.Items
                 if (!ServerIsInPlay(player.AsGolfer != null ? player.AsGolfer.OwnBall : null)) continue;
 
                 Vector3 toTarget = target.GetLockOnPosition() - from;
-                if (toTarget.sqrMagnitude > maxRange) continue;
+                if (toTarget.sqrMagnitude > maxRangeSquared) continue;
                 float cone = Vector3.Angle(aim, toTarget);
                 if (cone > 45f || cone >= bestCone) continue;
 
